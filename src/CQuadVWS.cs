@@ -902,8 +902,8 @@ namespace hs_client_quad_vWS
                 CLog.logInfo(0, "TKS-C", "Move");
                 tksc_Move();
                 CLog.logInfo(0, "TKS-C", "Size");
-                SendTKSC("SIZE|" + (int)((myDisplay.ActualWidth * CQuadEnvironment._item.scaleWidth)).ToString() +
-                    "|" + (int)(((myDisplay.ActualHeight - 40) * CQuadEnvironment._item.scaleHeight)).ToString());
+                SendTKSC("SIZE|" + ((int)(myDisplay.ActualWidth * CQuadEnvironment._item.scaleWidth)).ToString() +
+                    "|" + ((int)((myDisplay.ActualHeight - 40) * CQuadEnvironment._item.scaleHeight)).ToString());
                 CLog.logInfo(0, "TKS-C", "Show");
                 SendTKSC("SHOW");
                 myCommunicatorIsVisible = true;
