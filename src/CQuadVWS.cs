@@ -1178,6 +1178,8 @@ namespace hs_client_quad_vWS
                 myLoginData = new TKSLoginData(CQuadEnvironment._item.currentUser);
                 myLogIns.Add(myLoginData);
             }
+
+            ConfigureAccount(myLoginData);
         }
 
         /////////////////////////////////////////////////////////////////////
