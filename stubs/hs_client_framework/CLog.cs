@@ -7,22 +7,22 @@ namespace hs_client_framework
     {
         public static void logError(int _id, string _tag, Exception _ex)
         {
-            write("ERROR", _id + " " + _tag + ": " + _ex);
+            write("ERROR", _id + " " + _tag + ": " + _ex.Message);
         }
 
         public static void logError(int _id, string _tag, string _text, Exception _ex)
         {
-            write("ERROR", _id + " " + _tag + " " + _text + ": " + _ex);
+            write("ERROR", _id + " " + _tag + " " + _text + ": " + _ex.Message);
         }
 
         public static void logError(string _tag, Exception _ex)
         {
-            write("ERROR", _tag + ": " + _ex);
+            write("ERROR", _tag + ": " + _ex.Message);
         }
 
         public static void logError(string _tag, string _text, Exception _ex)
         {
-            write("ERROR", _tag + " " + _text + ": " + _ex);
+            write("ERROR", _tag + " " + _text + ": " + _ex.Message);
         }
 
         public static void logInfo(int _id, string _tag, string _text)
