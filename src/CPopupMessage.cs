@@ -177,24 +177,24 @@ namespace hs_client_quad_vWS
                 {
                     int _firstIndex = bodyValue.Substring(bodyPos).IndexOf(_text);
                     // A line break inside the fitted text ends the line there. The next line
-                    // starts after the two-character break.
+                    // starts after the two-character break, counted from the match.
                     int _index = _text.IndexOf("\r\n");
 
                     if (_index >= 0 && _index < _text.Length)
                     {
-                        sliceList.Add(bodyPos + _index + 2);
-                        bodyPos += _index + 2;
+                        bodyPos += _firstIndex + _index + 2;
                         // Skips leading spaces after the break so the next line does not start
                         // with a space.
                         for (; _text.Substring(_index + 2).IndexOf(' ') == 0 && _index < _text.Length; _index++, bodyPos++) ;
+                        sliceList.Add(bodyPos);
                         // Each further break right after the first one adds an empty line of its
                         // own.
                         while (_text.Substring(_index + 2).IndexOf("\r\n") == 0 && _index < _text.Length)
                         {
                             _index += 2;
                             bodyPos += 2;
-                            sliceList.Add(bodyPos);
                             for (; _text.Substring(_index + 2).IndexOf(' ') == 0 && _index < _text.Length; _index++, bodyPos++) ;
+                            sliceList.Add(bodyPos);
                         }
                         
                     }
@@ -345,6 +345,7 @@ namespace hs_client_quad_vWS
         {
             this.Visibility = Visibility.Collapsed;
             if (blockingCanvas != null) blockingCanvas.Visibility = Visibility.Collapsed;
+            l10nKeyBody = null;
         }
 
         /// <summary>

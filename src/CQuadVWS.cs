@@ -11,6 +11,7 @@ using System.Windows.Input;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using Selsatia.Common.L10N;
@@ -232,8 +233,7 @@ namespace hs_client_quad_vWS
                     {
                         case "qc_design":
                             int type = 1;
-                            int.TryParse(reader.GetAttribute("type"), out type);
-                            myDesignType = type;
+                            if (int.TryParse(reader.GetAttribute("type"), out type)) myDesignType = type;
                             myRestartTime = reader.GetAttribute("restart");
                             break;
 
@@ -286,8 +286,9 @@ namespace hs_client_quad_vWS
 
                         case "login":
                             myIPAddress = reader.GetAttribute("ipaddress");
-                            int.TryParse(reader.GetAttribute("receive_port"), out myReceivePort);
-                            int.TryParse(reader.GetAttribute("send_port"), out mySendPort);
+                            int port;
+                            if (int.TryParse(reader.GetAttribute("receive_port"), out port)) myReceivePort = port;
+                            if (int.TryParse(reader.GetAttribute("send_port"), out port)) mySendPort = port;
                             break;
                     }
                 }
@@ -372,7 +373,7 @@ namespace hs_client_quad_vWS
 
                 writer.Close();
 
-                CQuadEnvironment._item.uploadUserDef(myId, strm.GetBuffer());
+                CQuadEnvironment._item.uploadUserDef(myId, strm.ToArray());
             }
             catch (Exception ex)
             {
@@ -624,8 +625,12 @@ namespace hs_client_quad_vWS
             if (myCommandQueue.Count > 0)
             {
                 CLog.logInfo(0, "TKS-C", "CommandQueue = " + myCommandQueue.Count.ToString());
-                string cmd = myCommandQueue[0];
-                myCommandQueue.RemoveAt(0);
+                string cmd;
+                lock (myCommandQueue)
+                {
+                    cmd = myCommandQueue[0];
+                    myCommandQueue.RemoveAt(0);
+                }
                 ProcessCommand(cmd);
             }
         }
@@ -711,7 +716,7 @@ namespace hs_client_quad_vWS
                 if (myLocalAddress == ip || ip == "")
                 {
                     CLog.logInfo(0, "TKS-C", "received: " + msg);
-                    myCommandQueue.Add(cmd);
+                    lock (myCommandQueue) myCommandQueue.Add(cmd);
                 }
 
                 udp.BeginReceive(new AsyncCallback(onReceiveUDP), s);
@@ -845,7 +850,7 @@ namespace hs_client_quad_vWS
 
             if (ProcessExists("tks-communicator"))
             {
-                SendTKSC("NOOSSTART", 55555);
+                SendTKSC("NOOSSTART", mySendPort);
                 Thread.Sleep(3000);
 
                 CLog.logInfo(0, "TKS-C", "Kill process");
@@ -872,6 +877,7 @@ namespace hs_client_quad_vWS
 
             isReady = false;
 
+            if (myTKSC != null) myTKSC.Dispose();
             myTKSC = new Process();
             myTKSC.StartInfo.FileName = sPath;
 
@@ -880,8 +886,8 @@ namespace hs_client_quad_vWS
 
             myTKSC.StartInfo.Arguments = " /D=" + myDesignType +
                                          " /I=" + myIPAddress + 
-                                         " /U=" + myLoginData.Username +
-                                         " /P=" + myLoginData.Password +
+                                         " /U=" + QuoteArgument(myLoginData.Username) +
+                                         " /P=" + QuoteArgument(myLoginData.Password) +
                                          " /H=" + myLocalAddress + 
                                          " /L=" + CTranslate.translate("#1-6.lcode") +
                                          " /S=" + myReceivePort +
@@ -890,7 +896,7 @@ namespace hs_client_quad_vWS
 
 
             CLog.logInfo(0, "TKS-C", myTKSC.StartInfo.FileName);
-            CLog.logInfo(0, "TKS-C", "Parameter: " + myTKSC.StartInfo.Arguments.Replace(" /P=" + myLoginData.Password, " /P=***"));
+            CLog.logInfo(0, "TKS-C", "Parameter: " + myTKSC.StartInfo.Arguments.Replace(" /P=" + QuoteArgument(myLoginData.Password), " /P=***"));
             myTKSC.Start();           
         }
 
@@ -989,8 +995,8 @@ namespace hs_client_quad_vWS
         {
             CLog.logInfo(0, "TKS-C", "INVITE");
 
-            if (myLoginData.SendMute) CQuadEnvironment._item.sendBroadcast("audio.mute", "on");
-            if (myLoginData.CanBringToFront)
+            if (myLoginData != null && myLoginData.SendMute) CQuadEnvironment._item.sendBroadcast("audio.mute", "on");
+            if (myLoginData != null && myLoginData.CanBringToFront)
             {
                 bringOnTop();
                 CLog.logInfo(0, "TKS-C", "...bring On Top");
@@ -999,7 +1005,7 @@ namespace hs_client_quad_vWS
 
         private void tksc_Bye()
         {
-            if (myLoginData.SendMute) CQuadEnvironment._item.sendBroadcast("audio.mute", "off");
+            if (myLoginData != null && myLoginData.SendMute) CQuadEnvironment._item.sendBroadcast("audio.mute", "off");
 
             CQuadEnvironment._item.sendBroadcast("tks", "bye");
         }
@@ -1053,6 +1059,13 @@ namespace hs_client_quad_vWS
             {
                 CLog.logError(0, "TKS-C", "bringOnTop", ex);
             }
+        }
+
+        private string QuoteArgument(string _value)
+        {
+            // One argument as the command line splits it: backslashes before a quote or at the end
+            // are doubled and quotes are escaped, so spaces and quotes stay inside the value.
+            return "\"" + Regex.Replace(Regex.Replace(_value, "(\\\\*)\"", "$1$1\\\""), "(\\\\+)$", "$1$1") + "\"";
         }
 
         private string GetTKSPath()
@@ -1253,6 +1266,7 @@ namespace hs_client_quad_vWS
             }
 
             writeUserDefData();
+            myLoginData = GetLogInData(CQuadEnvironment._item.currentUser);
 
             if (myConfigState)
             {
