@@ -66,8 +66,7 @@ namespace hs_client_quad_vWS
                     if (_xml.NodeType == XmlNodeType.EndElement && _xml.Name == endTag) break;
                     else if (_xml.NodeType == XmlNodeType.Element)
                     {
-                        string _tag = _xml.Name;
-                        switch (_tag)
+                        switch (_xml.Name)
                         {
                             case "btn_ok":
                                 myBtnOkData = new CButtonData(_xml);
@@ -82,8 +81,7 @@ namespace hs_client_quad_vWS
                                 myHeaderData = new CTextData(_xml);
                                 break;
                             case "body":
-                                CTextData _bd = new CTextData(_xml);
-                                myBodyListData.Add(_bd);
+                                myBodyListData.Add(new CTextData(_xml));
                                 break;
                         }
                     }

@@ -341,7 +341,7 @@ namespace hs_client_quad_vWS
                     }
                 }
 
-                myLoginData = GetLogInData(hs_client_framework.CQuadEnvironment._item.currentUser);
+                myLoginData = GetLogInData(CQuadEnvironment._item.currentUser);
                 myFirstStart = false;
             }
 
@@ -692,8 +692,8 @@ namespace hs_client_quad_vWS
 
         private void onReceiveUDP(IAsyncResult ar)
         {
-            UdpClient udp = ((UdpState)(ar.AsyncState)).udp;
-            IPEndPoint ep = ((UdpState)(ar.AsyncState)).endP;
+            UdpClient udp = ((UdpState)ar.AsyncState).udp;
+            IPEndPoint ep = ((UdpState)ar.AsyncState).endP;
 
             try
             {
@@ -1052,7 +1052,7 @@ namespace hs_client_quad_vWS
             {
                 if (myLoginData.CanBringToFront)
                 {
-                    CQuadEnvironment._item.onTopAndClearPopups((IQuadContent)this);
+                    CQuadEnvironment._item.onTopAndClearPopups(this);
                 }
             }
             catch (Exception ex)
@@ -1076,8 +1076,7 @@ namespace hs_client_quad_vWS
             RegistryKey regApp = regKey.OpenSubKey(sKeyName, false);
             if (regApp != null)
             {
-                string cmdLine = (String)regApp.GetValue("", "");
-                return cmdLine;
+                return (String)regApp.GetValue("", "");
             }
             return "";
         }
