@@ -84,7 +84,7 @@ namespace hs_client_quad_vWS
         private UdpClient udpClient = null;
         private IPEndPoint endP = null;
         private UdpClient udpServer;
-        private UdpState s;
+        private UdpState udpState;
         private string myMAC = "";
         private TKSLoginData myLoginData = null;
         List<string> myCommandQueue;
@@ -327,11 +327,11 @@ namespace hs_client_quad_vWS
                                                                 reader.GetAttribute("username"),
                                                                 reader.GetAttribute("password"));
 
-                                        bool mute = false;
-                                        bool.TryParse(reader.GetAttribute("send_mute"), out mute);
-                                        data.SendMute = mute;
-                                        bool.TryParse(reader.GetAttribute("is_mainstation"), out mute);
-                                        data.CanBringToFront = mute;
+                                        bool flag = false;
+                                        bool.TryParse(reader.GetAttribute("send_mute"), out flag);
+                                        data.SendMute = flag;
+                                        bool.TryParse(reader.GetAttribute("is_mainstation"), out flag);
+                                        data.CanBringToFront = flag;
 
                                         myLogIns.Add(data);
                                         break;
@@ -422,11 +422,11 @@ namespace hs_client_quad_vWS
                     endP = new IPEndPoint(IPAddress.Any, myReceivePort);
                     udpServer = new UdpClient(endP);
 
-                    s = new UdpState();
-                    s.endP = endP;
-                    s.udp = udpServer;
+                    udpState = new UdpState();
+                    udpState.endP = endP;
+                    udpState.udp = udpServer;
 
-                    udpServer.BeginReceive(new AsyncCallback(onReceiveUDP), s);
+                    udpServer.BeginReceive(new AsyncCallback(onReceiveUDP), udpState);
 
                     CLog.logInfo(0, "TKS-C", "UDP-Server now listening on Port " + myReceivePort.ToString());
                 }
@@ -719,7 +719,7 @@ namespace hs_client_quad_vWS
                     lock (myCommandQueue) myCommandQueue.Add(cmd);
                 }
 
-                udp.BeginReceive(new AsyncCallback(onReceiveUDP), s);
+                udp.BeginReceive(new AsyncCallback(onReceiveUDP), udpState);
             }
 
             catch (SocketException)
